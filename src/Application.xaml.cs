@@ -6,7 +6,6 @@ using System.IO;
 using Microsoft.Win32;
 using System.ServiceProcess;
 using System.Diagnostics;
-using Microsoft.Web.Administration;
 using System.Reflection;
 using System.Security.Principal;
 
