@@ -527,11 +527,15 @@ namespace CSInstaller
             }
         }
 
-        // The site with an http binding on that port, e.g. "*:80:".
+        // A binding such as "*:80:" holds the port between its first two colons.
+        static bool Binds(Site site, string protocol, int port)
+        {
+            return site.Bindings.Any(b => String.Compare(b.Protocol, protocol, true) == 0 && b.BindingInformation.Split(':')[1] == port.ToString());
+        }
+
         static Site FindSite(ServerManager manager, int port)
         {
-            return manager.Sites.FirstOrDefault(site => site.Bindings.Any(b =>
-                String.Compare(b.Protocol, "http", true) == 0 && b.BindingInformation.Split(':')[1] == port.ToString()));
+            return manager.Sites.FirstOrDefault(site => Binds(site, "http", port));
         }
 
         static Site GetSite(ServerManager manager, TallanorSite site)
@@ -655,7 +659,7 @@ namespace CSInstaller
             using (ServerManager manager = new ServerManager())
             {
                 Site site = GetSite(manager, TallanorSite.DefaultWebSite);
-                if (site.Bindings.Any(b => String.Compare(b.Protocol, "https", true) == 0 && b.BindingInformation.Split(':')[1] == "443"))
+                if (Binds(site, "https", 443))
                     return;
 
                 X509Certificate2 cert;
