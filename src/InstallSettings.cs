@@ -267,9 +267,9 @@ namespace CSInstaller
             else
             {
                 
-                // MajorRevision is the upper 16 bits of the revision. The full assembly version
-                // replaces the name's version only when their texts match.
-                if (selfVersion.MajorRevision.ToString() == FileAbout)
+                // The full assembly version replaces the name's version only when the name
+                // carries the assembly's revision.
+                if (selfVersion.Revision.ToString() == FileAbout)
                 {
                     BuildNo = selfVersion.ToString();
                     PackageVersion = BuildNo;

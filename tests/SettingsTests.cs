@@ -43,6 +43,12 @@ namespace CSInstaller.Tests
             Assert.Equal("P1", InstallSettings.PartnerId);
             InstallSettings.DecodeAppExeName(@"C:\dl\csinstaller5678(3).exe");
             Assert.Equal("5678", InstallSettings.BuildNo);
+
+            // A name that carries the installer's own revision takes its full version.
+            Version self = typeof(InstallSettings).Assembly.GetName().Version;
+            InstallSettings.DecodeAppExeName(@"C:\dl\csinstaller" + self.Revision + ".exe");
+            Assert.Equal(self.ToString(), InstallSettings.BuildNo);
+            Assert.Equal(self.ToString(), InstallSettings.PackageVersion);
         }
 
         [Fact]
