@@ -6,6 +6,7 @@ using System.Windows.Documents;
 using System.Diagnostics;
 using System.Security.Principal;
 using System.Threading;
+using System.Runtime.InteropServices;
 
 namespace CSInstaller
 {
@@ -38,8 +39,9 @@ namespace CSInstaller
             InitializeComponent();
 
             // Tasks are queued before any page is built. If the OS check fails, no tasks are
-            // queued.
-            PrepareTask();
+            // queued and no page is built, so its error page stays.
+            if (!PrepareTask())
+                return;
 
             if (InstallSettings.NewInstallation)
             {
@@ -104,6 +106,11 @@ namespace CSInstaller
             SetPage(0);
         }
 
+        const int OS_ANYSERVER = 29;
+
+        [DllImport("shlwapi.dll")]
+        static extern bool IsOS(int os);
+
         private bool CheckOSVersion()
         {
             OperatingSystem os = System.Environment.OSVersion;
@@ -121,19 +128,22 @@ namespace CSInstaller
                 return false;
             }
 
+            // Server and client editions share version numbers; the product type tells them apart.
+            bool server = IsOS(OS_ANYSERVER);
+
             //server start here
 
-            if (v.Major == 6 && v.Minor >= 2 && os.Platform != PlatformID.Win32Windows)
+            if (v.Major == 6 && v.Minor >= 2 && server)
             {
                 Server2012AndAbove = true;
             }
 
-            if (v.Major >= 10 && os.Platform != PlatformID.Win32Windows)
+            if (v.Major >= 10 && server)
             {
                 Server2012AndAbove = true;
             }
 
-            if (v.Major == 6 && v.Minor == 1 && os.Platform != System.PlatformID.Win32Windows)
+            if (v.Major == 6 && v.Minor == 1 && server)
             {
                 Server2008R2 = true;
 
@@ -141,7 +151,7 @@ namespace CSInstaller
                 return false;
             }
 
-            if (v.Major == 6 && v.Minor == 0 && os.Platform != System.PlatformID.Win32Windows)
+            if (v.Major == 6 && v.Minor == 0 && server)
             {
                 Server2008 = true;
 
@@ -151,28 +161,28 @@ namespace CSInstaller
 
             //client start here
 
-            if (v.Major == 6 && v.Minor == 1 && os.Platform == System.PlatformID.Win32Windows)
+            if (v.Major == 6 && v.Minor == 1 && !server)
             {
                 Windows7 = true;
             }
 
-            if (v.Major == 6 && v.Minor == 2 && os.Platform == System.PlatformID.Win32Windows)
+            if (v.Major == 6 && v.Minor == 2 && !server)
             {
                 Windows8 = true;
             }
 
-            if (v.Major == 6 && v.Minor == 3 && os.Platform == System.PlatformID.Win32Windows)
+            if (v.Major == 6 && v.Minor == 3 && !server)
             {
                 Windows81 = true;
             }
 
-            if (v.Major >= 10 && os.Platform == System.PlatformID.Win32Windows)
+            if (v.Major >= 10 && !server)
             {
                 Windows10 = true;
             }
 
             // Any major version above 6, or 6.2 and up, counts as Windows 8 or later.
-            if (os.Platform == System.PlatformID.Win32Windows)
+            if (!server)
             {
                 if (v.Major > 6)
                 {
@@ -198,10 +208,10 @@ namespace CSInstaller
             WizardFrame.Navigate(fep);
         }
 
-        private void PrepareTask()
+        private bool PrepareTask()
         {
             if (!CheckOSVersion())
-                return;
+                return false;
 
             // Discovery runs when either package URL is missing, not only when both are.
             if (string.IsNullOrEmpty(InstallSettings.PackageUrl) ||
@@ -212,6 +222,7 @@ namespace CSInstaller
                 PrepareNewInstallationTasks();
             else
                 PrepareUpgradeTasks();
+            return true;
         }
 
         void PrepareNewInstallationTasks()
