@@ -161,8 +161,8 @@ namespace CSInstaller
             string dllName = assemblyName.Name + ".dll";
 
             // Satellite assemblies are looked up under a culture prefix, e.g. "fr-FR\Name.dll"
-            // instead of "Name.dll".
-            if (!assemblyName.CultureInfo.Equals(System.Globalization.CultureInfo.InvariantCulture))
+            // instead of "Name.dll"; a name with no culture part has none.
+            if (assemblyName.CultureInfo != null && !assemblyName.CultureInfo.Equals(System.Globalization.CultureInfo.InvariantCulture))
                 dllName = string.Format("{0}\\{1}", assemblyName.CultureInfo, dllName);
 
             Trace.WriteLine("[assm]:" + dllName);
