@@ -67,9 +67,8 @@ namespace CSInstaller
 
         void OnTaskFailed(object sender, int index, InstallTask it)
         {
-            mStatusText = "@failed:" + it.LastReason;
             BackgroundWorker worker2 = sender as BackgroundWorker;
-            worker2.ReportProgress(101);
+            worker2.ReportProgress(101, "@failed:" + it.LastReason);
         }
 
         bool HandleTask(object sender, int index, InstallTask it)
@@ -79,10 +78,9 @@ namespace CSInstaller
             {
 
                 mStatusText = "Step " + (index + 1) + " of "+MainWindow.mTaskList.Count+":  " + it.TaskDesc;
-                mSubstatus = "";
 
                 BackgroundWorker worker2 = sender as BackgroundWorker;
-                worker2.ReportProgress(0);
+                worker2.ReportProgress(0, "");
 
                 if (String.Compare(it.TaskName, "INSTALLGCE", true) == 0)
                 {
@@ -166,11 +164,13 @@ namespace CSInstaller
                 it.Success = false;
 
             }
-            catch (Exception exIgnore)
+            catch (Exception ex)
             {
-
+                it.LastReason = ex.Message;
+                it.Done = true;
+                it.Success = false;
             }
-            return true;
+            return false;
 
         }
 
@@ -178,9 +178,8 @@ namespace CSInstaller
         void OnTaskCompleted(object sender)
         {
 
-            mStatusText = "@success";
             BackgroundWorker worker2 = sender as BackgroundWorker;
-            worker2.ReportProgress(101);
+            worker2.ReportProgress(101, "@success");
 
         }
 
@@ -189,15 +188,18 @@ namespace CSInstaller
 
         private void worker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
+            // Only the last report (101) carries the final status; reports queued before it show
+            // progress.
+            string finalStatus = e.ProgressPercentage == 101 ? (string)e.UserState : "";
 
-            if (mStatusText == "@success")
+            if (finalStatus == "@success")
             {
                 mMain.OnInstallCompleted();
             }
-            else if (mStatusText.StartsWith("@failed:"))
+            else if (finalStatus.StartsWith("@failed:"))
             {
                 ProGrid.Visibility = System.Windows.Visibility.Hidden;
-                ErrorReason.Text = mStatusText.Substring(8);
+                ErrorReason.Text = finalStatus.Substring(8);
                 ErrorReason.Visibility = System.Windows.Visibility.Visible;
                 SubStatus.Visibility = System.Windows.Visibility.Hidden;
 
@@ -220,9 +222,8 @@ namespace CSInstaller
 
         void SetStatusProgress(object sender, string status, int progress)
         {
-            mSubstatus = status;
-
-            (sender as BackgroundWorker).ReportProgress(progress);
+            // The status goes with the report: mSubstatus belongs to the UI thread.
+            (sender as BackgroundWorker).ReportProgress(progress, status);
         }
 
         //--------------- DISM ------
@@ -260,6 +261,7 @@ namespace CSInstaller
             }
 
             managementProcess.CancelOutputRead();
+            managementProcess.Dispose();
 
             if (InstallUtils.IsFeatureInstalled(it.TaskPara1) == true)
             {
@@ -495,6 +497,7 @@ namespace CSInstaller
 
             managementProcess.WaitForExit();
             managementProcess.CancelOutputRead();
+            managementProcess.Dispose();
 
             Trace.WriteLine("compile app-64:" + AppName + ", done:" + output);
         }
@@ -514,6 +517,7 @@ namespace CSInstaller
 
             managementProcess.WaitForExit();
             managementProcess.CancelOutputRead();
+            managementProcess.Dispose();
 
             Trace.WriteLine("compile app-86:" + AppName + ", done:" + output);
         }
@@ -544,6 +548,7 @@ namespace CSInstaller
 
             managementProcess.WaitForExit();
             managementProcess.CancelOutputRead();
+            managementProcess.Dispose();
 
             // 3. create add and remove entry
             SetStatusProgress(sender, "Register the installed program", 30);
@@ -1277,6 +1282,10 @@ namespace CSInstaller
                 it.Success = false;
                 it.LastReason = ex.Message;
             }
+            finally
+            {
+                sc.Dispose();
+            }
 
             return false;
         }
@@ -1336,6 +1345,10 @@ namespace CSInstaller
                 it.Success = false;
                 it.LastReason = ex.Message;
             }
+            finally
+            {
+                sc.Dispose();
+            }
 
 
             return false;
@@ -1365,6 +1378,7 @@ namespace CSInstaller
                         if (managementProcess.ExitCode == 0)
                         {
                             managementProcess.CancelOutputRead();
+                            managementProcess.Dispose();
 
                             it.Done = true;
                             it.Success = true;
@@ -1374,6 +1388,7 @@ namespace CSInstaller
                         // reset time out. 
                         if (managementProcess.ExitCode == 86 || managementProcess.ExitCode == 87)
                         {
+                            managementProcess.Dispose();
                             it.Done = true;
                             it.Success = false;
                             it.LastReason = "IIS Web Server Not Ready. Please check http://localhost with a web browser and make sure the web page comes up normally. Once IIS web server is ready, please click the 'Retry' button below to continue the installation.";
@@ -1387,6 +1402,7 @@ namespace CSInstaller
                 }
 
                 managementProcess.CancelOutputRead();
+                managementProcess.Dispose();
 
                 it.Done = true;
                 it.Success = false;
@@ -1418,6 +1434,7 @@ namespace CSInstaller
                     if (managementProcess.ExitCode == 0)
                     {
                         managementProcess.CancelOutputRead();
+                        managementProcess.Dispose();
 
                         it.Done = true;
                         it.Success = true;
@@ -1427,6 +1444,7 @@ namespace CSInstaller
                     // reset time out. 
                     if (managementProcess.ExitCode == 86 || managementProcess.ExitCode == 87)
                     {
+                        managementProcess.Dispose();
                         it.Done = true;
                         it.Success = false;
                         it.LastReason = "IIS Web Server Not Ready. Please check http://localhost with a web browser and make sure the web page comes up normally. Once IIS web server is ready, please click the 'Retry' button below to continue the installation.";
@@ -1440,6 +1458,7 @@ namespace CSInstaller
             }
 
             managementProcess.CancelOutputRead();
+            managementProcess.Dispose();
 
             it.Done = true;
             it.Success = false;

@@ -165,6 +165,7 @@ namespace CSInstaller
 
             process.WaitForExit();
             process.CancelOutputRead();
+            process.Dispose();
             return output.ToString();
         }
 
@@ -215,12 +216,15 @@ namespace CSInstaller
             if (process == null)
                 return "failed to invoke command";
 
-            process.WaitForExit(waitSeconds * 1000);
+            using (process)
+            {
+                process.WaitForExit(waitSeconds * 1000);
 
-            if (isInstalled())
-                return null;
+                if (isInstalled())
+                    return null;
 
-            return "failed to enable " + feature + ": " + output;
+                return "failed to enable " + feature + ": " + output;
+            }
         }
 
         /// <summary>
@@ -267,6 +271,7 @@ namespace CSInstaller
                     Report(sender, i, "Restarting IIS");
 
                 Trace.WriteLine("[RestartIIS]" + output);
+                process.Dispose();
             }
             catch (Exception ex)
             {
