@@ -67,8 +67,7 @@ namespace CSInstaller
 
         void OnTaskFailed(object sender, int index, InstallTask it)
         {
-            BackgroundWorker worker2 = sender as BackgroundWorker;
-            worker2.ReportProgress(101, "@failed:" + it.LastReason);
+            (sender as BackgroundWorker).ReportProgress(101, "@failed:" + it.LastReason);
         }
 
         bool HandleTask(object sender, int index, InstallTask it)
@@ -79,8 +78,7 @@ namespace CSInstaller
 
                 mStatusText = "Step " + (index + 1) + " of "+MainWindow.mTaskList.Count+":  " + it.TaskDesc;
 
-                BackgroundWorker worker2 = sender as BackgroundWorker;
-                worker2.ReportProgress(0, "");
+                (sender as BackgroundWorker).ReportProgress(0, "");
 
                 if (String.Compare(it.TaskName, "INSTALLGCE", true) == 0)
                 {
@@ -178,8 +176,7 @@ namespace CSInstaller
         void OnTaskCompleted(object sender)
         {
 
-            BackgroundWorker worker2 = sender as BackgroundWorker;
-            worker2.ReportProgress(101, "@success");
+            (sender as BackgroundWorker).ReportProgress(101, "@success");
 
         }
 
@@ -238,9 +235,9 @@ namespace CSInstaller
             
             StringBuilder output = new StringBuilder();
          
-            string args1 = "/online /enable-feature /featurename:" + it.TaskPara1 + " /a";
+            string args = "/online /enable-feature /featurename:" + it.TaskPara1 + " /a";
 
-            Process managementProcess = InstallUtils.RunDismCmdWithOutput(args1, output);
+            Process managementProcess = InstallUtils.RunDismCmdWithOutput(args, output);
             if (managementProcess == null)
             {
                 it.Done = true;
@@ -447,13 +444,13 @@ namespace CSInstaller
             CompileWebApp64("storage");
             CompileWebAppX86("storage");
 
-            DateTime sync = DateTime.Now;
+            DateTime start = DateTime.Now;
             InstallSettings.ReadyToStart = true;
 
             VerifyPageLoad("http://localhost/management/ClusterMgr.aspx");
             VerifyPageLoad("http://localhost/portal/loginpage.aspx");
 
-            Trace.WriteLine("[VerifyPageLoad]" + (DateTime.Now - sync).TotalSeconds);
+            Trace.WriteLine("[VerifyPageLoad]" + (DateTime.Now - start).TotalSeconds);
 
             it.Done = true;
             it.Success = true;
@@ -464,20 +461,20 @@ namespace CSInstaller
         void VerifyPageLoad(string Url)
         {
 
-            WebRequest req2 = WebRequest.Create(Url);
-            req2.Method = "GET";
-            req2.Timeout = (240 * 1000);
+            WebRequest req = WebRequest.Create(Url);
+            req.Method = "GET";
+            req.Timeout = (240 * 1000);
 
             try
             {
-                using (WebResponse response = req2.GetResponse())
+                using (WebResponse response = req.GetResponse())
                 {
                 }
             }
-            catch (System.Net.WebException ex2)
+            catch (System.Net.WebException ex)
             {
                 InstallSettings.ReadyToStart = false;
-                Trace.WriteLine("[VerifyPageLoad]failed: " + ex2.Message + "," + Url);
+                Trace.WriteLine("[VerifyPageLoad]failed: " + ex.Message + "," + Url);
             }
         }
 
