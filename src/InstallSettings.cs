@@ -237,26 +237,25 @@ namespace CSInstaller
                 ApplicationFile = ftmp[1];
             }
 
-            String[] ftmp2 = ApplicationFile.Split(' ');
-            ApplicationFile = ftmp2[0];
-            String FileAbout = ApplicationFile.ToLower().Replace("csinstaller", "").Replace(".exe", "").Replace("installentgui", "");
+            ApplicationFile = ApplicationFile.Split(' ')[0];
+            String FileVersion = ApplicationFile.ToLower().Replace("csinstaller", "").Replace(".exe", "").Replace("installentgui", "");
 
-            if (!String.IsNullOrEmpty(FileAbout))
+            if (!String.IsNullOrEmpty(FileVersion))
             {
                 // Drops a "(n)" suffix with no space before it, e.g. "1234(2)" becomes "1234".
-                int index = FileAbout.IndexOf('(');
+                int index = FileVersion.IndexOf('(');
                 if (index != -1)
-                    FileAbout = FileAbout.Substring(0, index);
+                    FileVersion = FileVersion.Substring(0, index);
 
-                BuildNo = FileAbout;
-                PackageVersion = FileAbout;
+                BuildNo = FileVersion;
+                PackageVersion = FileVersion;
             }
 
 
             var selfVersion = Assembly.GetExecutingAssembly().GetName().Version;
             // With no version in the name, the assembly version is used only when either package
             // URL is empty.
-            if(String.IsNullOrEmpty(FileAbout))
+            if(String.IsNullOrEmpty(FileVersion))
             {
                 if(String.IsNullOrEmpty(PackageUrl) || String.IsNullOrEmpty(UpgradePackageUrl))
                 {
@@ -269,7 +268,7 @@ namespace CSInstaller
                 
                 // The full assembly version replaces the name's version only when the name
                 // carries the assembly's revision.
-                if (selfVersion.Revision.ToString() == FileAbout)
+                if (selfVersion.Revision.ToString() == FileVersion)
                 {
                     BuildNo = selfVersion.ToString();
                     PackageVersion = BuildNo;
@@ -361,8 +360,6 @@ namespace CSInstaller
         {
             LastInstallPath = InstallUtils.GetGladRegValue("InstallDir") as String;
             LastInstallRoot = InstallUtils.GetGladRegValue("LastInstallPath") as String;
-
-            String DbConn = InstallUtils.GetGladRegValue("DBConn") as String;
 
             if (String.IsNullOrEmpty(LastInstallPath) && String.IsNullOrEmpty(LastInstallRoot))
                 return true;
