@@ -113,8 +113,7 @@ namespace CSInstaller
 
         private bool CheckOSVersion()
         {
-            OperatingSystem os = System.Environment.OSVersion;
-            Version v = os.Version;
+            Version v = System.Environment.OSVersion.Version;
 
             if (v.Major < 6)//not win seven and above
             {
