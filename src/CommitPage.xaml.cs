@@ -237,8 +237,8 @@ namespace CSInstaller
          
             string args = "/online /enable-feature /featurename:" + it.TaskPara1 + " /a";
 
-            Process managementProcess = InstallUtils.RunDismCmdWithOutput(args, output);
-            if (managementProcess == null)
+            Process process = InstallUtils.RunDismCmdWithOutput(args, output);
+            if (process == null)
             {
                 it.Done = true;
                 it.Success = false;
@@ -249,7 +249,7 @@ namespace CSInstaller
             int wait = WaitTime * 10;
             for (int i = 0; i < 100; i++)
             {
-                if (managementProcess.WaitForExit(wait) == true)
+                if (process.WaitForExit(wait) == true)
                 {
                     break;
                 }
@@ -257,8 +257,8 @@ namespace CSInstaller
                 (sender as BackgroundWorker).ReportProgress(i);
             }
 
-            managementProcess.CancelOutputRead();
-            managementProcess.Dispose();
+            process.CancelOutputRead();
+            process.Dispose();
 
             if (InstallUtils.IsFeatureInstalled(it.TaskPara1) == true)
             {
@@ -485,16 +485,16 @@ namespace CSInstaller
             Trace.WriteLine("compile app-64:" + AppName);
 
             StringBuilder output = new StringBuilder();
-            Process managementProcess = InstallUtils.RunCmdWithOutput(@"C:\Windows\Microsoft.NET\Framework64\v4.0.30319\aspnet_compiler.exe", "-v " + AppName, output);
-            if (managementProcess == null)
+            Process process = InstallUtils.RunCmdWithOutput(@"C:\Windows\Microsoft.NET\Framework64\v4.0.30319\aspnet_compiler.exe", "-v " + AppName, output);
+            if (process == null)
             {
                 Trace.WriteLine("failed to launch cpp:" + AppName);
                 return;
             }
 
-            managementProcess.WaitForExit();
-            managementProcess.CancelOutputRead();
-            managementProcess.Dispose();
+            process.WaitForExit();
+            process.CancelOutputRead();
+            process.Dispose();
 
             Trace.WriteLine("compile app-64:" + AppName + ", done:" + output);
         }
@@ -505,16 +505,16 @@ namespace CSInstaller
             Trace.WriteLine("compile app-86:" + AppName);
 
             StringBuilder output = new StringBuilder();
-            Process managementProcess = InstallUtils.RunCmdWithOutput(@"C:\Windows\Microsoft.NET\Framework\v4.0.30319\aspnet_compiler.exe", "-v " + AppName, output);
-            if (managementProcess == null)
+            Process process = InstallUtils.RunCmdWithOutput(@"C:\Windows\Microsoft.NET\Framework\v4.0.30319\aspnet_compiler.exe", "-v " + AppName, output);
+            if (process == null)
             {
                 Trace.WriteLine("failed to launch app-86:" + AppName);
                 return;
             }
 
-            managementProcess.WaitForExit();
-            managementProcess.CancelOutputRead();
-            managementProcess.Dispose();
+            process.WaitForExit();
+            process.CancelOutputRead();
+            process.Dispose();
 
             Trace.WriteLine("compile app-86:" + AppName + ", done:" + output);
         }
@@ -534,8 +534,8 @@ namespace CSInstaller
             string launchPath = InstallSettings.InstallPath;
             launchPath += "\\launchent.exe";
 
-            Process managementProcess = InstallUtils.RunCmdWithOutput(launchPath, "", output);
-            if (managementProcess == null)
+            Process process = InstallUtils.RunCmdWithOutput(launchPath, "", output);
+            if (process == null)
             {
                 it.Done = true;
                 it.Success = false;
@@ -543,9 +543,9 @@ namespace CSInstaller
                 return false;
             }
 
-            managementProcess.WaitForExit();
-            managementProcess.CancelOutputRead();
-            managementProcess.Dispose();
+            process.WaitForExit();
+            process.CancelOutputRead();
+            process.Dispose();
 
             // 3. create add and remove entry
             SetStatusProgress(sender, "Register the installed program", 30);
@@ -1358,8 +1358,8 @@ namespace CSInstaller
 
                 StringBuilder output = new StringBuilder();
                 string iisExePath = Environment.ExpandEnvironmentVariables(@"%windir%\System32\IISReset.exe");
-                Process managementProcess = InstallUtils.RunCmdWithOutput(iisExePath, args, output);
-                if (managementProcess == null)
+                Process process = InstallUtils.RunCmdWithOutput(iisExePath, args, output);
+                if (process == null)
                 {
                     it.Done = true;
                     it.Success = false;
@@ -1370,12 +1370,12 @@ namespace CSInstaller
                 int wait = 20000;
                 for (int i = 0; i < 100; i++)
                 {
-                    if (managementProcess.WaitForExit(wait) == true)
+                    if (process.WaitForExit(wait) == true)
                     {
-                        if (managementProcess.ExitCode == 0)
+                        if (process.ExitCode == 0)
                         {
-                            managementProcess.CancelOutputRead();
-                            managementProcess.Dispose();
+                            process.CancelOutputRead();
+                            process.Dispose();
 
                             it.Done = true;
                             it.Success = true;
@@ -1383,9 +1383,9 @@ namespace CSInstaller
                         }
 
                         // reset time out. 
-                        if (managementProcess.ExitCode == 86 || managementProcess.ExitCode == 87)
+                        if (process.ExitCode == 86 || process.ExitCode == 87)
                         {
-                            managementProcess.Dispose();
+                            process.Dispose();
                             it.Done = true;
                             it.Success = false;
                             it.LastReason = "IIS Web Server Not Ready. Please check http://localhost with a web browser and make sure the web page comes up normally. Once IIS web server is ready, please click the 'Retry' button below to continue the installation.";
@@ -1398,8 +1398,8 @@ namespace CSInstaller
                     (sender as BackgroundWorker).ReportProgress(i);
                 }
 
-                managementProcess.CancelOutputRead();
-                managementProcess.Dispose();
+                process.CancelOutputRead();
+                process.Dispose();
 
                 it.Done = true;
                 it.Success = false;
@@ -1414,8 +1414,8 @@ namespace CSInstaller
 
             StringBuilder output = new StringBuilder();
             string iisExePath = Environment.ExpandEnvironmentVariables(@"%windir%\System32\IISReset.exe");
-            Process managementProcess = InstallUtils.RunCmdWithOutput(iisExePath, args, output);
-            if (managementProcess == null)
+            Process process = InstallUtils.RunCmdWithOutput(iisExePath, args, output);
+            if (process == null)
             {
                 it.Done = true;
                 it.Success = false;
@@ -1426,12 +1426,12 @@ namespace CSInstaller
             int wait = 20000;
             for (int i = 0; i < 100; i++)
             {
-                if (managementProcess.WaitForExit(wait) == true)
+                if (process.WaitForExit(wait) == true)
                 {
-                    if (managementProcess.ExitCode == 0)
+                    if (process.ExitCode == 0)
                     {
-                        managementProcess.CancelOutputRead();
-                        managementProcess.Dispose();
+                        process.CancelOutputRead();
+                        process.Dispose();
 
                         it.Done = true;
                         it.Success = true;
@@ -1439,9 +1439,9 @@ namespace CSInstaller
                     }
 
                     // reset time out. 
-                    if (managementProcess.ExitCode == 86 || managementProcess.ExitCode == 87)
+                    if (process.ExitCode == 86 || process.ExitCode == 87)
                     {
-                        managementProcess.Dispose();
+                        process.Dispose();
                         it.Done = true;
                         it.Success = false;
                         it.LastReason = "IIS Web Server Not Ready. Please check http://localhost with a web browser and make sure the web page comes up normally. Once IIS web server is ready, please click the 'Retry' button below to continue the installation.";
@@ -1454,8 +1454,8 @@ namespace CSInstaller
                 (sender as BackgroundWorker).ReportProgress(i);
             }
 
-            managementProcess.CancelOutputRead();
-            managementProcess.Dispose();
+            process.CancelOutputRead();
+            process.Dispose();
 
             it.Done = true;
             it.Success = false;
