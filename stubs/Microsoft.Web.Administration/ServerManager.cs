@@ -193,7 +193,6 @@ namespace Microsoft.Web.Administration
     {
         internal Application(XElement element) : base(element) { }
 
-        public string Path { get { return Get("path"); } }
         public string ApplicationPoolName
         {
             get { return Get("applicationPool"); }
@@ -216,7 +215,6 @@ namespace Microsoft.Web.Administration
     {
         internal VirtualDirectory(XElement element) : base(element) { }
 
-        public string Path { get { return Get("path"); } }
         public string PhysicalPath
         {
             get { return Get("physicalPath"); }
@@ -238,7 +236,6 @@ namespace Microsoft.Web.Administration
     {
         internal ApplicationPool(XElement element) : base(element) { }
 
-        public string Name { get { return Get("name"); } }
         public string ManagedRuntimeVersion
         {
             get { return Get("managedRuntimeVersion"); }
