@@ -252,10 +252,13 @@ namespace CSInstaller
             if (process == null)
                 throw new Exception("failed to register " + CloudMonService + " service");
 
-            process.WaitForExit();
-            process.CancelOutputRead();
-            if (process.ExitCode != 0)
-                throw new Exception("failed to register " + CloudMonService + " service: " + output);
+            using (process)
+            {
+                process.WaitForExit();
+                process.CancelOutputRead();
+                if (process.ExitCode != 0)
+                    throw new Exception("failed to register " + CloudMonService + " service: " + output);
+            }
         }
 
         public static void RestartIIS(object sender)
